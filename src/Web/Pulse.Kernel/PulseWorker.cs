@@ -6,9 +6,9 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 
-using Nordetra.Identity.Synchronization;
-using Nordetra.Scheduling;
-using Nordetra.Scheduling.Data;
+using Neudesic.Identity.Synchronization;
+using Neudesic.Scheduling;
+using Neudesic.Scheduling.Data;
 
 using Newtonsoft.Json;
 
@@ -16,6 +16,7 @@ using Pulse.Data;
 using Pulse.Diagnostics;
 
 using Diag = Pulse.Diagnostics.PulseDiagnostics;
+using Activity = Pulse.Data.Activity;
 using Pulse.Services;
 using System.ServiceModel.Channels;
 
@@ -180,7 +181,7 @@ namespace Pulse.Kernel {
             }
         }
         
-        private void executeUploadDataToCdn(Nordetra.Scheduling.Data.Task task, TaskRun run) {
+        private void executeUploadDataToCdn(Neudesic.Scheduling.Data.Task task, TaskRun run) {
             Diag.Utility.Trace(
                         TraceEventType.Information,
                         (int)PulseBackgroundEventId.UploadDataToCdn,
@@ -284,7 +285,7 @@ namespace Pulse.Kernel {
                         }
                
                         if (!string.IsNullOrWhiteSpace(user.EmailAddress) && !userNotificationSettings.Disabled && !userNotificationSettings.DailyDigestDisabled) {
-                            Nordetra.Scheduling.Data.Task digest = new Nordetra.Scheduling.Data.Task(
+                            Neudesic.Scheduling.Data.Task digest = new Neudesic.Scheduling.Data.Task(
                                 Guid.NewGuid(),
                                 "send DailyDigest",
                                 (int)PulseTaskType.DailyDigest,

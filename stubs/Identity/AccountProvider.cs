@@ -1,0 +1,4 @@
+namespace Neudesic.Identity.Synchronization {
+    public abstract class AccountProvider {
+    }
+}
