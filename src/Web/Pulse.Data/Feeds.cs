@@ -82,7 +82,9 @@ namespace Pulse.Data {
             using (var db = Db.Open()) return db.QuerySingle<Conversation>("select * from Conversations where Id = @id", new { id });
         }
 
-        public void Notify(Conversation conversation, DirectMessage message, Account account) { throw new NotImplementedException(); }
+        public void Notify(Conversation conversation, DirectMessage message, Account account) {
+            Backend.Current.Mail.SendMailMessage(MailData.Compose(account.EmailAddress, "Pulse: a direct message", message.Text + "\n" + Settings.Link("conversations/" + conversation.Id)));
+        }
 
         public IFeedFilter GetPrimaryAccountFeedFilter(Account account) { return getFeedFilter("where FeedId = @FeedId", new { account.FeedId }); }
 

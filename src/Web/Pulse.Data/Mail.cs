@@ -1,22 +1,48 @@
 using System;
+using System.Linq;
 using System.Net.Mail;
+using Dapper;
 using Neudesic.Scheduling.Data;
 
 namespace Pulse.Data {
+    /// <summary>Sends mail through the SMTP host and port of the Settings row.</summary>
     public class MailData {
         public bool CanSendNotificationEmail { get { return !string.IsNullOrEmpty(Backend.Current.Settings.GetSettings().SmtpHost); } }
 
-        public void SendMailMessage(MailMessage message) { throw new NotImplementedException(); }
+        public void SendMailMessage(MailMessage message) {
+            var settings = Backend.Current.Settings.GetSettings();
+            using (var smtp = new SmtpClient(settings.SmtpHost, settings.SmtpPort)) smtp.Send(message);
+        }
 
-        public void SendQueuedMailMessage(Guid mailMessageId, Task task) { throw new NotImplementedException(); }
+        public void SendQueuedMailMessage(Guid mailMessageId, Task task) {
+            using (var db = Db.Open()) {
+                var mail = db.QuerySingle("select * from MailMessages where Id = @mailMessageId", new { mailMessageId });
+                SendMailMessage(Compose((string)mail.ToAddress, (string)mail.Subject, (string)mail.Body));
+                db.Execute("update MailMessages set Sent = @now where Id = @mailMessageId", new { mailMessageId, now = DateTime.UtcNow });
+            }
+        }
+
+        internal static MailMessage Compose(string to, string subject, string body) {
+            return new MailMessage(Backend.Current.Settings.GetSettings().MailFrom, to, subject, body);
+        }
     }
 
     public class NotificationData {
-        public void SendActivityNotification(NotificationType type, Account account, Activity activity, Conversation conversation, object data) { throw new NotImplementedException(); }
+        /// <summary>Mails the account about the activity, unless its NotificationSetting turns that type, or all, off.</summary>
+        public void SendActivityNotification(NotificationType type, Account account, Activity activity, Conversation conversation, object data) {
+            var setting = Backend.Current.Accounts.GetNotificationSettingByAccountId(account.Id);
+            if (setting == null || !(setting.Disabled || setting.TypeDisabled[(int)type]))
+                Backend.Current.Mail.SendMailMessage(MailData.Compose(account.EmailAddress, "Pulse: " + type, activity.Text + "\n" + Settings.Link("activities/" + activity.Id)));
+        }
     }
 
+    /// <summary>The activities of the feeds the user follows since a time, as a mail to the user.</summary>
     public class DailyDigest {
-        public DailyDigest(UserAccount user, DateTime since) { throw new NotImplementedException(); }
+        public DailyDigest(UserAccount user, DateTime since) {
+            var activities = ActivityData.Query("where FeedId in (select FeedId from Follows where AccountId = @Id) and Created >= @since order by Created", new { user.Id, since });
+            HasItems = activities.Count > 0;
+            Message = MailData.Compose(user.EmailAddress, "Pulse: your daily digest", string.Join("\n", activities.Select(x => x.Text + "\n" + Settings.Link("activities/" + x.Id))));
+        }
 
         public bool HasItems { get; }
         public MailMessage Message { get; }

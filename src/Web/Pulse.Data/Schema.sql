@@ -22,6 +22,7 @@ create table if not exists ConversationMembers (ConversationId text, AccountId t
 create table if not exists DirectMessages (Id text primary key, ConversationId text, SenderId text, Text text);
 create table if not exists DirectMessageDeliveries (MessageId text, AccountId text, Channel text);
 create table if not exists FileVersions (Id text primary key, FileId text, ContentType text, Content blob, CdnUrl text, Status integer, StatusMessage text);
+create table if not exists MailMessages (Id text primary key, ToAddress text, Subject text, Body text, Sent text);
 create table if not exists LogEntries (Id integer primary key, Logged text, Message text);
 
 insert or ignore into Settings (Id, SiteUrl, SmtpPort, MailFrom, ScheduledTaskRunMaxAge, MessageArchiveTaskMaxAge, LogMaxEntries)

@@ -19,6 +19,9 @@ namespace Pulse.Data {
         public TimeSpan MessageArchiveTaskMaxAge { get; set; }
         public int LogMaxEntries { get; set; }
         public List<AuthenticationProvider> AuthenticationProviders { get; set; }
+
+        /// <summary>The address of path under the SiteUrl of the Settings row.</summary>
+        public static string Link(string path) { return PulseConfiguration.Current.GetSettings().SiteUrl.TrimEnd('/') + "/" + path; }
     }
 
     public class AuthenticationProvider {
