@@ -26,11 +26,9 @@ namespace Pulse.Kernel.Tests {
         }
 
         public static UserAccount AddUser(string email) {
-            var ids = new { id = Guid.NewGuid(), feedId = Guid.NewGuid(), filterId = Guid.NewGuid(), email, DatabaseConstants.EntityTypes.User };
-            using (var db = Db.Open())
-                db.Execute("insert into Feeds values (@feedId, @User); insert into FeedFilters values (@filterId, @feedId); "
-                    + "insert into Accounts (Id, Name, EmailAddress, FeedId) values (@id, @email, @email, @feedId)", ids);
-            return (UserAccount)Backend.Current.Accounts.GetAccount(ids.id, null);
+            var user = new { id = Guid.NewGuid(), feedId = Backend.Current.Feeds.CreateFeed(DatabaseConstants.EntityTypes.User), email };
+            using (var db = Db.Open()) db.Execute("insert into Accounts (Id, Name, EmailAddress, FeedId) values (@id, @email, @email, @feedId)", user);
+            return (UserAccount)Backend.Current.Accounts.GetAccount(user.id, null);
         }
 
         public static void Run(PulseTaskType type, Dictionary<string, Guid> extensionIds = null) {

@@ -78,7 +78,8 @@ namespace Pulse.Data {
 
         public Activity GetSingleActivity(Guid id, bool includeComments, SecurityContext context) { return Query("where Id = @id", new { id }).SingleOrDefault(); }
 
-        public Activity GetActivityByUrl(Uri url) { throw new NotImplementedException(); }
+        /// <summary>The activity whose id is the last Guid in the address, e.g. {SiteUrl}/activities/{id}.</summary>
+        public Activity GetActivityByUrl(Uri url) { return Query("where Id = @id", new { id = Db.IdIn(url) }).SingleOrDefault(); }
 
         public ActivityListResponse ListDueTasks(DateTime day) {
             var tasks = Query("where Kind = 'Task' and date(DueDate) = date(@day)", new { day });

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 using Dapper;
 using Microsoft.Data.Sqlite;
 
@@ -17,6 +18,9 @@ namespace Pulse.Data {
             db.Open();
             return db;
         }
+
+        /// <summary>The last Guid in the address's path, as it is kept.</summary>
+        internal static string IdIn(Uri url) { return url.Segments.Select(x => x.Trim('/').ToLowerInvariant()).LastOrDefault(x => Guid.TryParse(x, out _)); }
 
         class TextHandler<T> : SqlMapper.TypeHandler<T> {
             readonly Func<string, T> _parse;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using Dapper;
 
 namespace Pulse.Data {
@@ -37,11 +38,16 @@ namespace Pulse.Data {
         public Guid Id { get; set; }
     }
 
+    /// <summary>A row of FeedSources: its Url (http(s) or file://) holds one update a line.</summary>
     public class PollingFeedSource : FeedSource {
+        public string Url { get; set; }
         public string FeedFormat { get; set; }
         public bool AllowImpersonation { get; set; }
+        public string SigningKey { get; set; }
 
-        public IEnumerable<string> GetUpdates() { throw new NotImplementedException(); }
+        public IEnumerable<string> GetUpdates() {
+            using (var web = new WebClient()) return web.DownloadString(Url).Split('\n').Select(x => x.Trim()).Where(x => x != "").ToList();
+        }
     }
 
     public class DirectMessage {
@@ -98,23 +104,36 @@ namespace Pulse.Data {
 
         public IFeed GetParentFeed(Guid feedId) { return GetFeed(feedId, null); }
 
-        public IHasFeed GetStreamByFeed(IFeed feed) {
-            return (IHasFeed)AccountData.Query("where FeedId = @FeedId", new { feed.FeedId }).FirstOrDefault() ?? getPage("where FeedId = @FeedId", new { feed.FeedId });
-        }
+        public IHasFeed GetStreamByFeed(IFeed feed) { return getStream("FeedId = @FeedId", new { feed.FeedId }); }
 
-        public IHasFeed GetStreamByUrl(Uri url) { throw new NotImplementedException(); }
+        /// <summary>The account or page whose id is the last Guid in the address, e.g. {SiteUrl}/streams/{id}/activities.</summary>
+        public IHasFeed GetStreamByUrl(Uri url) { return getStream("Id = @id", new { id = Db.IdIn(url) }); }
 
         public Page GetPageByExternalKey(string externalKey) { return getPage("where ExternalKey = @externalKey", new { externalKey }); }
 
         public Page GetPageByUrl(string url) { return getPage("where Url = @url", new { url }); }
 
-        public Page CreatePageForUrl(Guid parentFeedId, string url, string title, string description, string externalKey, int? entityTypeId) { throw new NotImplementedException(); }
+        public Page CreatePageForUrl(Guid parentFeedId, string url, string title, string description, string externalKey, int? entityTypeId) {
+            var page = new { Id = Guid.NewGuid(), FeedId = CreateFeed(entityTypeId ?? DatabaseConstants.EntityTypes.Group), parentFeedId, url, title, description, externalKey };
+            using (var db = Db.Open())
+                db.Execute("insert into Pages (Id, FeedId, ParentFeedId, Url, Title, Description, ExternalKey) values (@Id, @FeedId, @parentFeedId, @url, @title, @description, @externalKey)", page);
+            return getPage("where Id = @Id", page);
+        }
+
+        /// <summary>Creates a feed and its primary feed filter.</summary>
+        public Guid CreateFeed(int entityTypeId) {
+            var feed = new { FeedId = Guid.NewGuid(), entityTypeId, FeedFilterId = Guid.NewGuid() };
+            using (var db = Db.Open()) db.Execute("insert into Feeds values (@FeedId, @entityTypeId); insert into FeedFilters values (@FeedFilterId, @FeedId)", feed);
+            return feed.FeedId;
+        }
 
         public int? GetEntityTypeByCode(string code) {
             using (var db = Db.Open()) return db.QuerySingleOrDefault<int?>("select Id from EntityTypes where Code = @code", new { code });
         }
 
-        public FeedSource GetFeedSource(Guid feedFilterId) { throw new NotImplementedException(); }
+        public FeedSource GetFeedSource(Guid feedFilterId) {
+            using (var db = Db.Open()) return db.QueryFirstOrDefault<PollingFeedSource>("select * from FeedSources where FeedFilterId = @feedFilterId", new { feedFilterId });
+        }
 
         public List<FileVersion> ListFileVersionsToUploadToCdn(Guid activityId) {
             return FileData.Query("where FileId = (select FileId from Activities where Id = @activityId) and CdnUrl is null", new { activityId });
@@ -131,6 +150,8 @@ namespace Pulse.Data {
         static FeedFilter getFeedFilter(string where, object args) {
             using (var db = Db.Open()) return db.QueryFirstOrDefault<FeedFilter>("select * from FeedFilters " + where, args);
         }
+
+        static IHasFeed getStream(string where, object args) { return (IHasFeed)AccountData.Query("where " + where, args).FirstOrDefault() ?? getPage("where " + where, args); }
 
         static Page getPage(string where, object args) {
             using (var db = Db.Open()) return db.QueryFirstOrDefault<Page>("select * from Pages " + where, args);

@@ -7,6 +7,7 @@ create table if not exists TaskRuns (Id text primary key, TaskId text, Started t
 create table if not exists EntityTypes (Id integer primary key, Code text);
 create table if not exists Feeds (FeedId text primary key, EntityTypeId integer);
 create table if not exists FeedFilters (FeedFilterId text primary key, FeedId text);
+create table if not exists FeedSources (Id text primary key, FeedFilterId text, Url text, FeedFormat text, AllowImpersonation integer, SigningKey text);
 create table if not exists Pages (Id text primary key, FeedId text, ParentFeedId text, Url text, Title text, Description text, ExternalKey text, Privacy text);
 create table if not exists Accounts (Id text primary key, Name text, EmailAddress text, Disabled integer default 0, FeedId text, CanViewPublicContent integer default 1);
 create table if not exists LinkedAccounts (AccountId text, ProviderId text, Key text, Value text);
@@ -15,6 +16,7 @@ create table if not exists GroupMembers (GroupId text, AccountId text);
 create table if not exists Follows (AccountId text, FeedId text);
 create table if not exists NotificationSettings (Id text primary key, AccountId text, Disabled integer, DailyDigestDisabled integer, DisabledTypes text);
 create table if not exists Activities (Id text primary key, Kind text, FeedId text, AuthorId text, Text text, FileId text, DueDate text, Created text, Delivered integer default 0);
+create table if not exists Comments (Id text primary key, ActivityId text, AuthorId text, Text text, Created text);
 create table if not exists ActivityAssignments (ActivityId text, AssignedById text, AssignedToId text);
 create table if not exists ActivityDeliveries (Id text primary key, ActivityId text, FeedId text, State integer);
 create table if not exists Conversations (Id text primary key);
