@@ -73,7 +73,26 @@ namespace Pulse.Data {
             }
         }
 
-        public void SynchronizeWith(IEnumerable<AccountProvider> providers, FeedData feeds) { throw new NotImplementedException(); }
+        /// <summary>Creates the listed accounts not linked yet, with their feed, updates the others, disables those no longer listed.</summary>
+        public void SynchronizeWith(IEnumerable<AccountProvider> providers, FeedData feeds) {
+            using (var db = Db.Open())
+                foreach (var provider in providers) {
+                    var listed = provider.ListAccounts().ToList();
+                    foreach (var x in listed) {
+                        var account = GetLinkedAccount("AccountProvider/Id", x.Id, provider.Id);
+                        var row = new { Id = account?.Id ?? Guid.NewGuid(), x.Name, x.EmailAddress, ProviderId = provider.Id, Key = x.Id };
+                        if (account == null)
+                            db.Execute("insert into Accounts (Id, Name, EmailAddress, FeedId) values (@Id, @Name, @EmailAddress, @FeedId); "
+                                + "insert into LinkedAccounts values (@Id, @ProviderId, 'AccountProvider/Id', @Key), (@Id, @ProviderId, 'AccountProvider/Name', @Name)",
+                                new { row.Id, x.Name, x.EmailAddress, FeedId = feeds.CreateFeed(DatabaseConstants.EntityTypes.User), row.ProviderId, row.Key });
+                        else
+                            db.Execute("update Accounts set Name = @Name, EmailAddress = @EmailAddress where Id = @Id; "
+                                + "update LinkedAccounts set Value = @Name where AccountId = @Id and Key = 'AccountProvider/Name'", row);
+                    }
+                    db.Execute("update Accounts set Disabled = 1 where Id in (select AccountId from LinkedAccounts where ProviderId = @Id and Key = 'AccountProvider/Id' and Value not in @keys)",
+                        new { provider.Id, keys = listed.Select(x => x.Id) });
+                }
+        }
 
         internal static List<UserAccount> Query(string where, object args) {
             using (var db = Db.Open()) return db.Query<UserAccount>("select * from Accounts " + where, args).ToList();

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net.Mail;
 using Dapper;
+using MailKit.Net.Pop3;
 using Neudesic.Scheduling.Data;
 
 namespace Pulse.Data {
@@ -49,6 +50,20 @@ namespace Pulse.Data {
     }
 
     public class IncomingMailPoller {
-        public void Poll() { throw new NotImplementedException(); }
+        /// <summary>Shares the text of each mail in the POP3 mailbox of the Settings row on its sender's feed, then deletes them all there.</summary>
+        public void Poll() {
+            var settings = Backend.Current.Settings.GetSettings();
+            using (var pop3 = new Pop3Client()) {
+                pop3.Connect(settings.IncomingMailHost, settings.IncomingMailPort);
+                pop3.Authenticate(settings.IncomingMailUser, settings.IncomingMailPassword);
+                for (var i = 0; i < pop3.Count; i++) {
+                    var message = pop3.GetMessage(i);
+                    var sender = Backend.Current.Accounts.GetAccountByEmail(message.From.Mailboxes.First().Address);
+                    if (sender != null) Backend.Current.Activities.ShareText(message.TextBody.Trim(), Backend.Current.Feeds.GetPrimaryAccountFeedFilter(sender).FeedFilterId, sender.Id);
+                    pop3.DeleteMessage(i);
+                }
+                pop3.Disconnect(true);
+            }
+        }
     }
 }

@@ -24,10 +24,13 @@ namespace Pulse.Data {
         public static string Link(string path) { return PulseConfiguration.Current.GetSettings().SiteUrl.TrimEnd('/') + "/" + path; }
     }
 
+    /// <summary>A row of AuthenticationProviders; AccountSource names the file of its accounts.</summary>
     public class AuthenticationProvider {
+        public Guid Id { get; set; }
         public bool SupportsAccountSync { get; set; }
+        public string AccountSource { get; set; }
 
-        public AccountProvider CreateAccountProvider() { throw new NotImplementedException(); }
+        public AccountProvider CreateAccountProvider() { return new FileAccountProvider(AccountSource) { Id = Id }; }
     }
 
     public class CdnConfig {
@@ -46,7 +49,11 @@ namespace Pulse.Data {
 
     public class SettingsData {
         public Settings GetSettings() {
-            using (var db = Db.Open()) return db.QuerySingle<Settings>("select * from Settings");
+            using (var db = Db.Open()) {
+                var settings = db.QuerySingle<Settings>("select * from Settings");
+                settings.AuthenticationProviders = db.Query<AuthenticationProvider>("select * from AuthenticationProviders").ToList();
+                return settings;
+            }
         }
 
         public IEnumerable<CdnConfig> GetCdnConfigs() { throw new NotImplementedException(); }
