@@ -3,6 +3,7 @@ create table if not exists Settings (Id integer primary key, SiteUrl text, SmtpH
     IncomingMailHost text, IncomingMailPort integer, IncomingMailUser text, IncomingMailPassword text,
     ScheduledTaskRunMaxAge text, MessageArchiveTaskMaxAge text, LogMaxEntries integer);
 create table if not exists AuthenticationProviders (Id text primary key, SupportsAccountSync integer, AccountSource text);
+create table if not exists CdnConfigs (Id text primary key, Url text, ForDocument integer, ForVideo integer, Disabled integer default 0);
 create table if not exists Tasks (Id text primary key, Name text, TaskType integer, NextRun text, Interval text, Queued integer, ExtensionIds text default '{}');
 create table if not exists TaskRuns (Id text primary key, TaskId text, Started text, Ended text, Error text);
 create table if not exists EntityTypes (Id integer primary key, Code text);

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Net;
 using Dapper;
 using Neudesic.Identity.Synchronization;
 
@@ -33,18 +36,30 @@ namespace Pulse.Data {
         public AccountProvider CreateAccountProvider() { return new FileAccountProvider(AccountSource) { Id = Id }; }
     }
 
+    /// <summary>A row of CdnConfigs: Url is the folder the files are PUT in (http(s), or file:// for a local folder).</summary>
     public class CdnConfig {
+        public string Url { get; set; }
         public bool ForDocument { get; set; }
         public bool ForVideo { get; set; }
         public bool Disabled { get; set; }
         public List<FileVersion> FileVersionRows { get; set; }
 
-        public void UploadFileToCdn() { throw new NotImplementedException(); }
+        /// <summary>Puts each of FileVersionRows under Url, named by its id, and records its address on it.</summary>
+        public void UploadFileToCdn() {
+            using (var web = new WebClient())
+            using (var db = Db.Open())
+                foreach (var version in FileVersionRows) {
+                    var address = Url.TrimEnd('/') + "/" + version.Id;
+                    web.UploadData(address, "PUT", version.Content);
+                    db.Execute("update FileVersions set CdnUrl = @address where Id = @Id", new { address, version.Id });
+                }
+        }
     }
 
     public class FileVersion {
         public Guid Id { get; set; }
         public string ContentType { get; set; }
+        public byte[] Content { get; set; }
     }
 
     public class SettingsData {
@@ -56,7 +71,9 @@ namespace Pulse.Data {
             }
         }
 
-        public IEnumerable<CdnConfig> GetCdnConfigs() { throw new NotImplementedException(); }
+        public IEnumerable<CdnConfig> GetCdnConfigs() {
+            using (var db = Db.Open()) return db.Query<CdnConfig>("select * from CdnConfigs").ToList();
+        }
     }
 
     public class FileData {
@@ -76,8 +93,23 @@ namespace Pulse.Data {
     }
 
     public class Video {
-        public Video(Guid videoId, Guid activityId, Guid userId) { }
+        readonly Guid _videoId;
 
-        public void EncodeVideo() { throw new NotImplementedException(); }
+        public Video(Guid videoId, Guid activityId, Guid userId) { _videoId = videoId; }
+
+        /// <summary>Encodes the newest version of the file to MP4 with ffmpeg, keeps that as its content and sets it Completed.</summary>
+        public void EncodeVideo() {
+            var version = FileData.Query("where FileId = @_videoId order by rowid desc limit 1", new { _videoId }).Single();
+            var input = Path.GetTempFileName();
+            File.WriteAllBytes(input, version.Content);
+            using (var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", new[] { "-y", "-v", "error", "-i", input, input + ".mp4" }) { RedirectStandardError = true })) {
+                var error = ffmpeg.StandardError.ReadToEnd();
+                ffmpeg.WaitForExit();
+                if (ffmpeg.ExitCode != 0) throw new InvalidOperationException("ffmpeg: " + error.Trim());
+            }
+            using (var db = Db.Open())
+                db.Execute("update FileVersions set Content = @content, ContentType = 'video/mp4' where Id = @Id", new { content = File.ReadAllBytes(input + ".mp4"), version.Id });
+            Backend.Current.Feeds.UpdateFileProcessingStatus(_videoId, version.Id, FileProcessingStatusType.Completed);
+        }
     }
 }
