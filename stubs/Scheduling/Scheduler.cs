@@ -48,7 +48,6 @@ namespace Neudesic.Scheduling {
             using (var db = _tasks()) db.Execute("insert into Tasks (Id, Name, TaskType, NextRun, Interval, Queued, ExtensionIds) values (@Id, @Name, @TaskType, @NextRun, @Interval, @Queued, @ExtensionIds)", task);
         }
 
-        /// <summary>Puts a run of every due queued task on the queue.</summary>
         public void ScheduleTasks() {
             foreach (var task in DueTasks(true)) {
                 var run = NewRun(task);

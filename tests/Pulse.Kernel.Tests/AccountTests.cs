@@ -7,7 +7,6 @@ using Pulse.Data;
 using Xunit;
 
 namespace Pulse.Kernel.Tests {
-    /// <summary>Account sync from a provider's file, and posting by mail from a POP3 mailbox.</summary>
     public class AccountTests {
         [Fact]
         public void SyncCreatesChangesAndDisablesTheProvidersAccounts() {

@@ -8,7 +8,6 @@ using Pulse.Data;
 using Xunit;
 
 namespace Pulse.Kernel.Tests {
-    /// <summary>SystemFeedPollTask over a feed file the test writes.</summary>
     public class FeedPollTests {
         const string key = "a shared secret of thirty-two ch";
 

@@ -5,7 +5,6 @@ using Pulse.Data;
 using Xunit;
 
 namespace Pulse.Kernel.Tests {
-    /// <summary>The jobs that send mail, against an SMTP sink.</summary>
     public class MailTests {
         [Fact]
         public void KernelMailsUndeliveredDirectMessagesToTheOtherMembers() {

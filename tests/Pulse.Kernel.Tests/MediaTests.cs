@@ -7,7 +7,6 @@ using Pulse.Data;
 using Xunit;
 
 namespace Pulse.Kernel.Tests {
-    /// <summary>CDN upload to file:// folders and video encoding with ffmpeg.</summary>
     public class MediaTests {
         [Fact]
         public void VideoAndDocumentVersionsGoToTheirCdnsAndTheirAddressesAreRecorded() {

@@ -7,7 +7,6 @@ using Pulse.Data;
 using Xunit;
 
 namespace Pulse.Kernel.Tests {
-    /// <summary>The service's own task types, run through PulseWorker.ExecuteTask.</summary>
     public class WorkerTests {
         [Fact]
         public void ArchiveRemovesActivitiesOlderThanTheMaxAge() {

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 
 namespace Pulse.Kernel
 {
-	/// <summary>Runs the queued task runs, until stopped.</summary>
 	public class WorkerProcess : KernelProcess
 	{
 		Task _task;

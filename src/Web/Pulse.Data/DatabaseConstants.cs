@@ -1,7 +1,6 @@
 using System;
 
 namespace Pulse.Data {
-    /// <summary>Ids of the seed rows of Schema.sql.</summary>
     public static class DatabaseConstants {
         public static class GroupIds {
             public static readonly Guid Administrators = new Guid("00000000-0000-0000-0002-000000000001");

@@ -8,7 +8,6 @@ using Dapper;
 using Neudesic.Identity.Synchronization;
 
 namespace Pulse.Data {
-    /// <summary>The one row of Settings.</summary>
     public class Settings {
         public string SiteUrl { get; set; }
         public string SmtpHost { get; set; }
@@ -101,14 +100,19 @@ namespace Pulse.Data {
         public void EncodeVideo() {
             var version = FileData.Query("where FileId = @_videoId order by rowid desc limit 1", new { _videoId }).Single();
             var input = Path.GetTempFileName();
-            File.WriteAllBytes(input, version.Content);
-            using (var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", new[] { "-y", "-v", "error", "-i", input, input + ".mp4" }) { RedirectStandardError = true })) {
-                var error = ffmpeg.StandardError.ReadToEnd();
-                ffmpeg.WaitForExit();
-                if (ffmpeg.ExitCode != 0) throw new InvalidOperationException("ffmpeg: " + error.Trim());
+            try {
+                File.WriteAllBytes(input, version.Content);
+                using (var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", new[] { "-y", "-v", "error", "-i", input, input + ".mp4" }) { RedirectStandardError = true })) {
+                    var error = ffmpeg.StandardError.ReadToEnd();
+                    ffmpeg.WaitForExit();
+                    if (ffmpeg.ExitCode != 0) throw new InvalidOperationException("ffmpeg: " + error.Trim());
+                }
+                using (var db = Db.Open())
+                    db.Execute("update FileVersions set Content = @content, ContentType = 'video/mp4' where Id = @Id", new { content = File.ReadAllBytes(input + ".mp4"), version.Id });
+            } finally {
+                File.Delete(input);
+                File.Delete(input + ".mp4");
             }
-            using (var db = Db.Open())
-                db.Execute("update FileVersions set Content = @content, ContentType = 'video/mp4' where Id = @Id", new { content = File.ReadAllBytes(input + ".mp4"), version.Id });
             Backend.Current.Feeds.UpdateFileProcessingStatus(_videoId, version.Id, FileProcessingStatusType.Completed);
         }
     }

@@ -26,7 +26,6 @@ namespace Pulse.Services {
 
         public NameValueCollection UriParameters { get; }
 
-        /// <summary>Runs the action with the context as the current one.</summary>
         public static void WithContext(RestOperationContext context, Action action) {
             var outer = _current;
             _current = context;
