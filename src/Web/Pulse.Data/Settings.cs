@@ -20,7 +20,9 @@ namespace Pulse.Data {
         public TimeSpan ScheduledTaskRunMaxAge { get; set; }
         public TimeSpan MessageArchiveTaskMaxAge { get; set; }
         public int LogMaxEntries { get; set; }
-        public List<AuthenticationProvider> AuthenticationProviders { get; set; }
+        public List<AuthenticationProvider> AuthenticationProviders {
+            get { using (var db = Db.Open()) return db.Query<AuthenticationProvider>("select * from AuthenticationProviders").ToList(); }
+        }
 
         /// <summary>The address of path under the SiteUrl of the Settings row.</summary>
         public static string Link(string path) { return PulseConfiguration.Current.GetSettings().SiteUrl.TrimEnd('/') + "/" + path; }
@@ -63,11 +65,7 @@ namespace Pulse.Data {
 
     public class SettingsData {
         public Settings GetSettings() {
-            using (var db = Db.Open()) {
-                var settings = db.QuerySingle<Settings>("select * from Settings");
-                settings.AuthenticationProviders = db.Query<AuthenticationProvider>("select * from AuthenticationProviders").ToList();
-                return settings;
-            }
+            using (var db = Db.Open()) return db.QuerySingle<Settings>("select * from Settings");
         }
 
         public IEnumerable<CdnConfig> GetCdnConfigs() {
