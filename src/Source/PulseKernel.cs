@@ -10,6 +10,7 @@ namespace Pulse.Kernel
 	public class PulseKernel : KernelHost
 	{
 		private Timer _undeliveredTimer = new Timer(60000);
+		private int _delivering;						// 1 while a pass runs, so a late pass does not overlap it
 
 		public PulseKernel()
 		{
@@ -48,6 +49,8 @@ namespace Pulse.Kernel
 
 		void undeliveredTimer_Elapsed(object sender, ElapsedEventArgs e)
 		{
+			if (System.Threading.Interlocked.Exchange(ref _delivering, 1) == 1)
+				return;
 			try
 			{
 				var undeliveredMessages = Backend.Current.Feeds.ListUndeliveredDirectMessages();
@@ -72,6 +75,10 @@ namespace Pulse.Kernel
 							Diag.Utility.Trace(System.Diagnostics.TraceEventType.Information, (int)Diag.TraceIds.WorkerSendEmail, null, null, "Marking conversation delivered {0}", conversation.Id);
 								Backend.Current.Feeds.MarkDelivered(dm, account, "Email");
 							}
+							catch (Exception ex)
+							{
+								Diag.Utility.Trace(TraceEventType.Error, (int)Diag.TraceIds.WorkerSendEmail, ex, null, "Failed to notify {0} of direct message {1}", account.Id, message.Id);
+							}
 							finally
 							{
 								PulseContext.SetCurrentContext(oldContext);
@@ -82,7 +89,11 @@ namespace Pulse.Kernel
 			}
 			catch (Exception ex)
 			{
-				Diag.Utility.Trace(TraceEventType.Information, (int)Diag.TraceIds.WorkerSendEmail, null, null, "Unhandled exception processing undelivered messages {0}", ex.ToString());
+				Diag.Utility.Trace(TraceEventType.Error, (int)Diag.TraceIds.WorkerSendEmail, null, null, "Unhandled exception processing undelivered messages {0}", ex.ToString());
+			}
+			finally
+			{
+				_delivering = 0;
 			}
 
 		}

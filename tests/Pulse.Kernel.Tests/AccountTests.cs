@@ -23,20 +23,24 @@ namespace Pulse.Kernel.Tests {
                 .Select(x => $"{x.Name} {x.EmailAddress} {x.Disabled} {x.EntityTypeId} {x.Value}");
             Assert.Equal(new[] { "ann ann@example.org 0 1 u1", "bob bob@example.com 1 1 u2", "cy cy@example.com 0 1 u3" }, accounts);
             Assert.Equal("cy", Backend.Current.Accounts.GetLinkedAccount("AccountProvider/Name", "cy", DatabaseConstants.AuthenticationProviders.Any).Name);
+            File.WriteAllText(file, "u2, bob, bob@example.com\n");
+            TestDb.Run(PulseTaskType.MembershipSyncTask);
+            Assert.Equal(0, db.QuerySingle<int>("select Disabled from Accounts where Name = 'bob'"));
         }
 
         [Fact]
         public void MailFromAnAccountIsSharedOnItsFeedAndEveryMailIsDeleted() {
             using var db = TestDb.Fresh();
             var ann = TestDb.AddUser("ann@example.com");
-            var mails = new[] { "From: ann@example.com\r\nSubject: hi\r\n\r\nposted by mail\r\n", "From: eve@example.net\r\nSubject: spam\r\n\r\nbuy now\r\n" };
+            var mails = new[] { "From: ann@example.com\r\nSubject: hi\r\n\r\nposted by mail\r\n", "From: eve@example.net\r\nSubject: spam\r\n\r\nbuy now\r\n",
+                "From: ann@example.com\r\nContent-Type: text/html\r\n\r\n<p>and in <b>HTML</b></p>\r\n" };
             var deleted = new List<string>();
             using var pop3 = new LineServer("+OK ready", line => {
                 var word = line.Split(' ');
                 switch (word[0]) {
                     case "CAPA": return "+OK\r\nUSER\r\n.";
                     case "UIDL": return "-ERR";
-                    case "STAT": return "+OK 2 100";
+                    case "STAT": return "+OK 3 100";
                     case "RETR": return "+OK\r\n" + mails[int.Parse(word[1]) - 1] + ".";
                     case "DELE": deleted.Add(word[1]); return "+OK";
                     default: return "+OK";
@@ -46,8 +50,8 @@ namespace Pulse.Kernel.Tests {
 
             TestDb.Run(PulseTaskType.IncomingMailPollTask);
 
-            Assert.Equal("posted by mail", db.QuerySingle<string>("select Text from Activities where FeedId = @FeedId and AuthorId = @Id", new { ann.FeedId, ann.Id }));
-            Assert.Equal(new[] { "1", "2" }, deleted);
+            Assert.Equal(new[] { "and in HTML", "posted by mail" }, db.Query<string>("select Text from Activities where FeedId = @FeedId and AuthorId = @Id order by Text", new { ann.FeedId, ann.Id }));
+            Assert.Equal(new[] { "1", "2", "3" }, deleted);
         }
     }
 }

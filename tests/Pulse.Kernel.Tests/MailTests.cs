@@ -12,8 +12,9 @@ namespace Pulse.Kernel.Tests {
             using var smtp = new SmtpSink();
             var sender = TestDb.AddUser("ann@example.com");
             var member = TestDb.AddUser("bob@example.com");
-            var ids = new { conversation = Guid.NewGuid(), message = Guid.NewGuid(), sender = sender.Id, member = member.Id };
-            db.Execute("insert into Conversations values (@conversation); insert into ConversationMembers values (@conversation, @sender), (@conversation, @member); "
+            var ids = new { conversation = Guid.NewGuid(), message = Guid.NewGuid(), sender = sender.Id, member = member.Id, unmailable = Guid.Empty };
+            db.Execute("insert into Accounts (Id, Name) values (@unmailable, 'news'); insert into Conversations values (@conversation); "
+                + "insert into ConversationMembers values (@conversation, @sender), (@conversation, @unmailable), (@conversation, @member); "
                 + "insert into DirectMessages values (@message, @conversation, @sender, 'lunch at noon?')", ids);
 
             var kernel = new PulseKernel();

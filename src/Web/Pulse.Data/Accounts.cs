@@ -73,7 +73,7 @@ namespace Pulse.Data {
             }
         }
 
-        /// <summary>Creates the listed accounts not linked yet, with their feed, updates the others, disables those no longer listed.</summary>
+        /// <summary>Creates the listed accounts not linked yet, with their feed, updates (and enables) the others, disables those no longer listed.</summary>
         public void SynchronizeWith(IEnumerable<AccountProvider> providers, FeedData feeds) {
             using (var db = Db.Open())
                 foreach (var provider in providers) {
@@ -86,7 +86,7 @@ namespace Pulse.Data {
                                 + "insert into LinkedAccounts values (@Id, @ProviderId, 'AccountProvider/Id', @Key), (@Id, @ProviderId, 'AccountProvider/Name', @Name)",
                                 new { row.Id, x.Name, x.EmailAddress, FeedId = feeds.CreateFeed(DatabaseConstants.EntityTypes.User), row.ProviderId, row.Key });
                         else
-                            db.Execute("update Accounts set Name = @Name, EmailAddress = @EmailAddress where Id = @Id; "
+                            db.Execute("update Accounts set Name = @Name, EmailAddress = @EmailAddress, Disabled = 0 where Id = @Id; "
                                 + "update LinkedAccounts set Value = @Name where AccountId = @Id and Key = 'AccountProvider/Name'", row);
                     }
                     db.Execute("update Accounts set Disabled = 1 where Id in (select AccountId from LinkedAccounts where ProviderId = @Id and Key = 'AccountProvider/Id' and Value not in @keys)",

@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Net.Mail;
+using System.Text.RegularExpressions;
 using Dapper;
 using MailKit.Net.Pop3;
 using Neudesic.Scheduling.Data;
@@ -50,7 +52,7 @@ namespace Pulse.Data {
     }
 
     public class IncomingMailPoller {
-        /// <summary>Shares the text of each mail in the POP3 mailbox of the Settings row on its sender's feed, then deletes them all there.</summary>
+        /// <summary>Shares the text (else the HTML's text) of each mail in the POP3 mailbox of the Settings row on its sender's feed, then deletes them all there.</summary>
         public void Poll() {
             var settings = Backend.Current.Settings.GetSettings();
             using (var pop3 = new Pop3Client()) {
@@ -59,7 +61,7 @@ namespace Pulse.Data {
                 for (var i = 0; i < pop3.Count; i++) {
                     var message = pop3.GetMessage(i);
                     var sender = Backend.Current.Accounts.GetAccountByEmail(message.From.Mailboxes.First().Address);
-                    if (sender != null) Backend.Current.Activities.ShareText(message.TextBody.Trim(), Backend.Current.Feeds.GetPrimaryAccountFeedFilter(sender).FeedFilterId, sender.Id);
+                    if (sender != null) Backend.Current.Activities.ShareText((message.TextBody ?? WebUtility.HtmlDecode(Regex.Replace(message.HtmlBody ?? "", "(?s)<(style|script).*?</\\1>|<[^>]*>", ""))).Trim(), Backend.Current.Feeds.GetPrimaryAccountFeedFilter(sender).FeedFilterId, sender.Id);
                     pop3.DeleteMessage(i);
                 }
                 pop3.Disconnect(true);

@@ -59,7 +59,10 @@ namespace Pulse.Services {
         }
 
         public void UpdateStreamPrivacy(UpdatePrivacyRequest request) {
-            using (var db = Db.Open()) db.Execute("update Pages set Privacy = @Privacy where Id = @id", new { request.Privacy, id = uri["stream-id"] });
+            using (var db = Db.Open())
+                if (db.Execute("update Pages set Privacy = @Privacy where Id = @id and (@admin or ParentFeedId in (select FeedId from Accounts where Id = @account))",
+                    new { request.Privacy, id = uri["stream-id"], admin = PulseContext.Current.SecurityContext.IsSysAdmin, account }) == 0)
+                    throw new UnauthorizedAccessException("Only the page's owner or an administrator may change its privacy.");
         }
     }
 }

@@ -63,9 +63,11 @@ namespace Pulse {
     }
 
     public class SecurityContext {
-        public SecurityContext(Account account, bool isSysAdmin, bool canViewPublicContent = false, IEnumerable<Guid> groupIds = null, IEnumerable<Guid> rightIds = null) { Account = account; }
+        public SecurityContext(Account account, bool isSysAdmin, bool canViewPublicContent = false, IEnumerable<Guid> groupIds = null, IEnumerable<Guid> rightIds = null) { Account = account; IsSysAdmin = isSysAdmin; }
 
         public Account Account { get; }
+
+        public bool IsSysAdmin { get; }
     }
 
     public class FeedContext {
