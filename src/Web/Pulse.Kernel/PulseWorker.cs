@@ -112,11 +112,11 @@ namespace Pulse.Kernel {
                     Activity activity = Backend.Current.Activities.GetSingleActivity(activityDelivery.ActivityId, false, null);
                     if (activity != null) {
 
-                        Account delivery = (Account)Backend.Current.Feeds.GetStreamByFeed(Backend.Current.Feeds.GetFeed(activityDelivery.To.FeedId, null));
-                        bool isSysAdmin = Backend.Current.Accounts.IsInGroup(delivery, Backend.Current.Accounts.GetGroup(DatabaseConstants.GroupIds.Administrators));
+                        Account recipient = (Account)Backend.Current.Feeds.GetStreamByFeed(Backend.Current.Feeds.GetFeed(activityDelivery.To.FeedId, null));
+                        bool isSysAdmin = Backend.Current.Accounts.IsInGroup(recipient, Backend.Current.Accounts.GetGroup(DatabaseConstants.GroupIds.Administrators));
                         PulseContext.SetCurrentContext(new PulseContext(
-                            new SecurityContext(delivery, isSysAdmin),
-                            new FeedContext(Backend.Current.Feeds.GetPrimaryAccountFeedFilter(delivery))));
+                            new SecurityContext(recipient, isSysAdmin),
+                            new FeedContext(Backend.Current.Feeds.GetPrimaryAccountFeedFilter(recipient))));
 
                         NotificationType type;
                         if (activity is ShareArticleActivity) {
@@ -143,7 +143,7 @@ namespace Pulse.Kernel {
                             throw new NotSupportedException(string.Format("activity is type '{0}', which isn't supported", activity.GetType().Name));
                         }
 
-                        Backend.Current.Notifications.SendActivityNotification(type, delivery, activity, null/*conversation*/, null);
+                        Backend.Current.Notifications.SendActivityNotification(type, recipient, activity, null/*conversation*/, null);
 
                         Backend.Current.Activities.SetState(activityDelivery, ActivityDeliveryState.Delivered);
 
@@ -423,15 +423,15 @@ namespace Pulse.Kernel {
         private void executeSystemFeedPollTask(Task task, TaskRun run) {
 
             if (task.ExtensionIds.ContainsKey("FeedFilterId")) {
-                Guid feedFilterIdTmp = task.ExtensionIds["FeedFilterId"];
-                FeedSource feedSource = Backend.Current.Feeds.GetFeedSource(feedFilterIdTmp);
-                IFeedFilter feedFilter = Backend.Current.Feeds.GetFeedFilter(feedFilterIdTmp, DatabaseConstants.Rights.ManageFeed);
+                Guid feedFilterId = task.ExtensionIds["FeedFilterId"];
+                FeedSource feedSource = Backend.Current.Feeds.GetFeedSource(feedFilterId);
+                IFeedFilter feedFilter = Backend.Current.Feeds.GetFeedFilter(feedFilterId, DatabaseConstants.Rights.ManageFeed);
                 
                 // Verify that the target is configured correctly.
                 IFeed feed = Backend.Current.Feeds.GetParentFeed(feedFilter.FeedId);
                 if (feed.EntityTypeId == DatabaseConstants.EntityTypes.System) {
                     if (feedSource is PollingFeedSource) {
-                        PollingFeedSource pulsesource = (PollingFeedSource)feedSource;                                                
+                        PollingFeedSource pollingSource = (PollingFeedSource)feedSource;                                                
                         Stopwatch timer = new Stopwatch();
                         timer.Start();
                         Account account = (Account)Backend.Current.Feeds.GetStreamByFeed(feed);
@@ -444,16 +444,16 @@ namespace Pulse.Kernel {
                         PulseContext.SetCurrentContext(context);
 
                         var service = new StreamService();                        
-                        foreach (string textData in pulsesource.GetUpdates()) {
+                        foreach (string textData in pollingSource.GetUpdates()) {
                             if (textData != null) {
-                                   if (pulsesource.FeedFormat == "text") {
+                                   if (pollingSource.FeedFormat == "text") {
                                      Backend.Current.Activities.ShareText(textData, feedFilter.FeedFilterId, account.Id);
-                                } else if (pulsesource.FeedFormat == "application/json") {
-                                    ProcessJson(task, run, feedFilter, pulsesource, service, textData);
-                                } else if (pulsesource.FeedFormat == "jws") {
+                                } else if (pollingSource.FeedFormat == "application/json") {
+                                    ProcessJson(task, run, feedFilter, pollingSource, service, textData);
+                                } else if (pollingSource.FeedFormat == "jws") {
                                     string decodedText = null;
-                                    if (tryDecodeJws(task, run, pulsesource, textData, out decodedText)) {
-                                        ProcessJson(task, run, feedFilter, pulsesource, service, decodedText);
+                                    if (tryDecodeJws(task, run, pollingSource, textData, out decodedText)) {
+                                        ProcessJson(task, run, feedFilter, pollingSource, service, decodedText);
                                     }
                                 }
                             }
@@ -519,8 +519,8 @@ namespace Pulse.Kernel {
                 PulseContext original = PulseContext.Current;
                 IFeed parentFeed = Backend.Current.Feeds.GetParentFeed(feed.FeedId);                            
                 try {
-                    var event_type = getJsonMessageType(textData);
-                    if (event_type == FeedSourceMessageType.Status || event_type ==FeedSourceMessageType.Comment) {
+                    var eventType = getJsonMessageType(textData);
+                    if (eventType == FeedSourceMessageType.Status || eventType ==FeedSourceMessageType.Comment) {
                         var eventData =
                             JsonConvert.DeserializeAnonymousType(textData,
                             new {
@@ -546,7 +546,7 @@ namespace Pulse.Kernel {
                         var uriParams = new NameValueCollection();
                         Action taskAction = null;
                         string streamId = "feed." + feed.FeedId;                   
-                        if (event_type == FeedSourceMessageType.Status) {
+                        if (eventType == FeedSourceMessageType.Status) {
                             if (String.IsNullOrEmpty(eventData.to)) {
                                 Page page = getPage(eventData.externalKey, eventData.url);
                                 if (page == null && !string.IsNullOrEmpty(eventData.url) && !string.IsNullOrEmpty(eventData.title)) {
@@ -573,7 +573,7 @@ namespace Pulse.Kernel {
 
                             var request = JsonConvert.DeserializeAnonymousType(textData, new { data = new StatusUpdateRequest() });
                             taskAction = () => { service.PostStatus(request.data); };
-                        } else if (event_type == FeedSourceMessageType.Comment) {
+                        } else if (eventType == FeedSourceMessageType.Comment) {
                             Activity activity = Backend.Current.Activities.GetActivityByUrl(new Uri(Regex.Replace(eventData.to, @"/comments$", string.Empty)));
                             if (activity != null) {
                                 streamId = activity.To.FeedId.ToString();
@@ -589,7 +589,7 @@ namespace Pulse.Kernel {
 
                         RestOperationContext.WithContext(
                             new RestOperationContext(new Uri(PulseConfiguration.Current.GetSettings().SiteUrl), uriParams, null, null), taskAction);
-                    } else if (event_type == FeedSourceMessageType.Privacy) {
+                    } else if (eventType == FeedSourceMessageType.Privacy) {
                         processPrivacyJson(service, textData);
                     }
                 } catch (Exception ex) {
