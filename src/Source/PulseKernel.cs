@@ -72,7 +72,7 @@ namespace Pulse.Kernel
 								var conversation = Backend.Current.Feeds.GetConversation(dm.ConversationId);
 							Backend.Current.Feeds.Notify(conversation, dm, account);
 
-							Diag.Utility.Trace(System.Diagnostics.TraceEventType.Information, (int)Diag.TraceIds.WorkerSendEmail, null, null, "Marking conversation delivered {0}", conversation.Id);
+							Diag.Utility.Trace(TraceEventType.Information, (int)Diag.TraceIds.WorkerSendEmail, null, null, "Marking conversation delivered {0}", conversation.Id);
 								Backend.Current.Feeds.MarkDelivered(dm, account, "Email");
 							}
 							catch (Exception ex)

@@ -176,12 +176,12 @@ namespace Pulse.Kernel {
                     PulseContext.SetCurrentContext(new PulseContext(
                             new SecurityContext(user, isSysAdmin),
                             new FeedContext(Backend.Current.Feeds.GetPrimaryAccountFeedFilter(user))));
-                    Backend.Current.Notifications.SendActivityNotification(NotificationType.TaskReminder, (Account)recipient.AssignedToAccount, task, null, null);
+                    Backend.Current.Notifications.SendActivityNotification(NotificationType.TaskReminder, recipient.AssignedToAccount, task, null, null);
                 }
             }
         }
         
-        private void executeUploadDataToCdn(Neudesic.Scheduling.Data.Task task, TaskRun run) {
+        private void executeUploadDataToCdn(Task task, TaskRun run) {
             Diag.Utility.Trace(
                         TraceEventType.Information,
                         (int)PulseBackgroundEventId.UploadDataToCdn,
@@ -285,7 +285,7 @@ namespace Pulse.Kernel {
                         }
                
                         if (!string.IsNullOrWhiteSpace(user.EmailAddress) && !userNotificationSettings.Disabled && !userNotificationSettings.DailyDigestDisabled) {
-                            Neudesic.Scheduling.Data.Task digest = new Neudesic.Scheduling.Data.Task(
+                            Task digest = new Task(
                                 Guid.NewGuid(),
                                 "send DailyDigest",
                                 (int)PulseTaskType.DailyDigest,
@@ -585,7 +585,7 @@ namespace Pulse.Kernel {
                             }
                         }
 
-                        uriParams.Add("stream-id", streamId.ToString());
+                        uriParams.Add("stream-id", streamId);
 
                         RestOperationContext.WithContext(
                             new RestOperationContext(new Uri(PulseConfiguration.Current.GetSettings().SiteUrl), uriParams, null, null), taskAction);
